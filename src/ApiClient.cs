@@ -79,7 +79,7 @@ namespace MhxyShout
 
     internal static class ApiClient
     {
-        public const string BaseUrl = "https://price-query.example/tt-price-query-api";
+        public static readonly string BaseUrl = AppConfig.Setting("ApiBaseUrl", "https://price-query.example/tt-price-query-api");
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
 
         static ApiClient()

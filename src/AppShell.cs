@@ -1,14 +1,164 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 namespace MhxyShout
 {
+    /// <summary>
+    /// 主窗口：快速出货入口、截图快捷键、会话列表和实时消息。
+    /// </summary>
+    internal sealed class AppShell : MhxyTools.GoldForm
+    {
+        private readonly string _token;
+        private readonly UserProfile _profile;
+        private readonly ImClient _im;
+        private readonly FlowLayoutPanel _list;
+        private readonly Label _status;
+        private QuickSellForm _quickSell;
+
+        public AppShell(string token, UserProfile profile)
+        {
+            _token = token ?? "";
+            _profile = profile ?? new UserProfile();
+
+            Text = "喊话助手";
+            ClientSize = new Size(420, 640);
+            StartPosition = FormStartPosition.CenterScreen;
+            KeyPreview = true;
+
+            MhxyTools.GoldHeader.Build(this, Theme.LoadEmbeddedImage("MhxyShout.logo.png"), _profile.DisplayName, _profile.IdText, 152);
+
+            Button sell = Theme.MakeButton("快速出货", Theme.Orange, Color.FromArgb(33, 26, 9));
+            sell.SetBounds(16, 68, 186, 36);
+            sell.Click += delegate { OpenQuickSell(null); };
+            Controls.Add(sell);
+
+            Button site = Theme.MakeButton("打开平台", Theme.Card, Theme.Text);
+            site.SetBounds(218, 68, 186, 36);
+            site.Click += delegate { AppBrowser.Open(this, ConversationRow.SiteUrl, _token); };
+            Controls.Add(site);
+
+            Label hint = Theme.MakeLabel("按 Ctrl+Alt+A 截图出货 · 最近会话", Theme.FontSmall, Theme.SubText);
+            hint.Location = new Point(16, 114);
+            Controls.Add(hint);
+
+            _list = new FlowLayoutPanel();
+            _list.SetBounds(16, 138, 388, 462);
+            _list.FlowDirection = FlowDirection.TopDown;
+            _list.WrapContents = false;
+            _list.AutoScroll = true;
+            _list.BackColor = Theme.Bg;
+            Controls.Add(_list);
+
+            _status = Theme.MakeLabel("正在连接消息服务…", Theme.FontSmall, Theme.SubText);
+            _status.AutoSize = false;
+            _status.SetBounds(16, 608, 388, 22);
+            Controls.Add(_status);
+
+            KeyDown += OnShotKey;
+
+            // ImClient raises its events on pool threads, so each one is moved to the UI thread.
+            _im = new ImClient(_token);
+            _im.MessageReceived += delegate { LoadConversations(); };
+            _im.NoticeReceived += delegate(MessageItem item) { Post(delegate { SetStatus(item.Title + "：" + item.Content); }); };
+            _im.ConnectionChanged += delegate(bool connected)
+            {
+                Post(delegate { SetStatus(connected ? "消息服务已连接" : "消息服务未连接，正在重试…"); });
+            };
+            Shown += delegate
+            {
+                LoadConversations();
+                _im.Start();
+            };
+            FormClosed += delegate { _im.Dispose(); };
+        }
+
+        /// <summary>
+        /// One quick-sell form at a time: a shot goes to the open form, or opens a new one with it.
+        /// </summary>
+        private void OpenQuickSell(Image shot)
+        {
+            if (_quickSell != null)
+            {
+                if (shot != null) _quickSell.AddScreenshot(shot);
+                _quickSell.Activate();
+                return;
+            }
+            _quickSell = new QuickSellForm(_token, _profile, shot, null, delegate { SetStatus("报价已发布，审核结果会通过消息通知。"); });
+            _quickSell.KeyDown += OnShotKey;
+            _quickSell.FormClosed += delegate { _quickSell = null; };
+            _quickSell.Show(this);
+        }
+
+        /// <summary>Ctrl+Alt+A on this window or on the open quick-sell form.</summary>
+        private void OnShotKey(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode != Keys.A || !e.Control || !e.Alt) return;
+            e.Handled = true;
+            Bitmap shot = ScreenshotService.Capture((Form)sender);
+            if (shot != null) OpenQuickSell(shot);
+        }
+
+        private void LoadConversations()
+        {
+            Task.Run(delegate { return ApiClient.ImConversationList(_token); })
+                .ContinueWith(delegate(Task<ApiResult> task)
+                {
+                    ApiResult r = task.Result;
+                    List<object> list = r.Data == null ? null : JsonUtil.GetList(r.Data, "list");
+                    if (r.Code != 200 || list == null)
+                    {
+                        Post(delegate { SetStatus("会话加载失败：" + r.Msg); });
+                        return;
+                    }
+                    Post(delegate { ShowConversations(list); });
+                });
+        }
+
+        private void ShowConversations(List<object> list)
+        {
+            _list.SuspendLayout();
+            while (_list.Controls.Count > 0)
+            {
+                _list.Controls[0].Dispose();
+            }
+            foreach (object entry in list)
+            {
+                Dictionary<string, object> map = entry as Dictionary<string, object>;
+                if (map == null) continue;
+                ImConversationItem item = ImConversationItem.Parse(map);
+                ConversationRow row = new ConversationRow(item);
+                row.Width = _list.ClientSize.Width - 20;
+                row.Margin = new Padding(0, 0, 0, 8);
+                row.Click += delegate
+                {
+                    Task.Run(delegate { return ApiClient.ImConversationRead(_token, item.ConversationId); })
+                        .ContinueWith(delegate { LoadConversations(); });
+                };
+                _list.Controls.Add(row);
+            }
+            _list.ResumeLayout();
+        }
+
+        private void Post(Action action)
+        {
+            // BeginInvoke throws once the window is gone; the update is then dropped.
+            try { BeginInvoke(action); } catch { }
+        }
+
+        private void SetStatus(string text)
+        {
+            _status.Text = text;
+        }
+    }
+
     internal static class AppBrowser
     {
         private static bool _resolverReady;

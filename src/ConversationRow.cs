@@ -23,6 +23,8 @@ namespace MhxyShout
         private static readonly object AvatarSync = new object();
         private static readonly Dictionary<string, Image> AvatarCache = new Dictionary<string, Image>();
         private static readonly HashSet<string> AvatarLoading = new HashSet<string>();
+        /// <summary>The platform's site; relative avatar paths are resolved against it.</summary>
+        internal static readonly string SiteUrl = AppConfig.Setting("SiteUrl", "https://www.price-service.example");
 
         public ConversationRow(ImConversationItem item)
         {
@@ -103,7 +105,7 @@ namespace MhxyShout
             url = url.Trim();
             if (url.StartsWith("//", StringComparison.Ordinal)) return "https:" + url;
             if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return url;
-            return "https://www.price-service.example" + (url.StartsWith("/") ? url : "/" + url);
+            return SiteUrl + (url.StartsWith("/") ? url : "/" + url);
         }
 
         protected override void OnPaint(PaintEventArgs e)

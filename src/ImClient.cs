@@ -32,7 +32,7 @@ namespace MhxyShout
                     _socket = new ClientWebSocket();
                     // The token is escaped as one path segment. A null token was turned into "" in
                     // the constructor.
-                    Uri uri = new Uri("wss://www.price-service.example/tt-price-query-api/im/ws/" + Uri.EscapeDataString(_token));
+                    Uri uri = new Uri(AppConfig.Setting("ImSocketUrl", "wss://www.price-service.example/tt-price-query-api/im/ws/") + Uri.EscapeDataString(_token));
                     await _socket.ConnectAsync(uri, _cts.Token).ConfigureAwait(false);
                     RaiseConnection(true);
                     Task receive = ReceiveLoop(_socket);
