@@ -45,6 +45,10 @@ namespace MhxyShout
                 }
                 catch
                 {
+                    // A connect that failed leaves its socket behind, so it is disposed here
+                    // before the next attempt makes another.
+                    try { if (_socket != null) _socket.Dispose(); } catch { }
+                    _socket = null;
                 }
                 // This fires after every attempt, including connects that failed, so listeners can
                 // see false several times in a row.

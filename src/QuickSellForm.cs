@@ -16,6 +16,10 @@ namespace MhxyShout
     internal sealed class QuickSellForm : MhxyTools.GoldForm
     {
         private const int MaxImages = 10;
+        /// <summary>
+        /// The "＋" tile's font, shared by every thumbnail rebuild and never disposed.
+        /// </summary>
+        private static readonly Font PlusFont = new Font("微软雅黑", 12F, FontStyle.Bold);
         private readonly string _token;
         private readonly UserProfile _profile;
         private readonly Action _onPublished;
@@ -372,7 +376,7 @@ namespace MhxyShout
                 while (File.Exists(path));
                 image.Save(path, ImageFormat.Png);
                 // The form takes ownership of the passed image. It is disposed after saving here,
-                // and also when the limit is reached.
+                // when saving fails, and also when the limit is reached.
                 image.Dispose();
                 _images.Add(path);
                 if (_images.Count == 1)
@@ -388,6 +392,7 @@ namespace MhxyShout
             }
             catch (Exception ex)
             {
+                image.Dispose();
                 MhxyTools.Diagnostics.Write("保存截图失败：" + ex.Message);
                 SetStatus("截图保存失败：" + ex.Message, Theme.Red);
             }
@@ -519,7 +524,7 @@ namespace MhxyShout
             {
                 Button plus = new Button();
                 plus.Text = "＋";
-                plus.Font = new Font("微软雅黑", 12F, FontStyle.Bold);
+                plus.Font = PlusFont;
                 plus.FlatStyle = FlatStyle.Flat;
                 plus.FlatAppearance.BorderColor = Theme.Border;
                 plus.FlatAppearance.BorderSize = 1;
@@ -562,6 +567,10 @@ namespace MhxyShout
             }
             if (_images.Count == 0)
             {
+                if (_preview.Picture != null)
+                {
+                    _preview.Picture.Dispose();
+                }
                 _preview.Picture = null;
                 _preview.CoverText = "等待截图";
             }
@@ -1265,10 +1274,12 @@ namespace MhxyShout
 
         private async Task<bool> EnsureUploaded()
         {
-            foreach (string path in _images)
+            // Thumbnails stay clickable while an upload runs, so the loop walks a copy of the list
+            // and skips paths deleted meanwhile.
+            foreach (string path in _images.ToArray())
             {
                 string url;
-                if (_urls.TryGetValue(path, out url) && !string.IsNullOrEmpty(url))
+                if (!_images.Contains(path) || _urls.TryGetValue(path, out url) && !string.IsNullOrEmpty(url))
                 {
                     continue;
                 }
@@ -1282,7 +1293,8 @@ namespace MhxyShout
                 }
                 _urls[path] = uploaded;
             }
-            return true;
+            // With every screenshot deleted there is no cover left to publish.
+            return _images.Count > 0;
         }
 
         private void SetBusy(bool busy)
