@@ -113,7 +113,7 @@ namespace MhxyShout
                 {
                     ApiResult r = task.Result;
                     List<object> list = r.Data == null ? null : JsonUtil.GetList(r.Data, "list");
-                    if (r.Code != 200 || list == null)
+                    if (!r.Ok || list == null)
                     {
                         Post(delegate { SetStatus("会话加载失败：" + r.Msg); });
                         return;

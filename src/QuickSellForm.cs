@@ -409,7 +409,7 @@ namespace MhxyShout
                 return;
             }
             string url = up.Root == null ? "" : JsonUtil.GetString(up.Root, "url");
-            if (up.Code != 200 || string.IsNullOrEmpty(url))
+            if (!up.Ok || string.IsNullOrEmpty(url))
             {
                 SetStatus("截图上传失败：" + up.Msg, Theme.Red);
                 return;
@@ -428,7 +428,7 @@ namespace MhxyShout
             {
                 return;
             }
-            if (ai.Code != 200 || ai.Data == null)
+            if (!ai.Ok || ai.Data == null)
             {
                 SetStatus("识别失败，可手动填写报价描述和亮点", Theme.SubText);
                 return;
@@ -689,7 +689,7 @@ namespace MhxyShout
                     // BeginInvoke. The surrounding catch swallows the error thrown if the form's
                     // handle is already gone.
                     ApiResult r = task.Result;
-                    if (r.Code != 200 || r.Data == null)
+                    if (!r.Ok || r.Data == null)
                     {
                         return;
                     }
@@ -745,7 +745,7 @@ namespace MhxyShout
                 .ContinueWith(delegate(Task<ApiResult> task)
                 {
                     ApiResult r = task.Result;
-                    if (r.Code != 200 || r.Data == null)
+                    if (!r.Ok || r.Data == null)
                     {
                         return;
                     }
@@ -834,7 +834,7 @@ namespace MhxyShout
                 .ContinueWith(delegate(Task<ApiResult> task)
                 {
                     ApiResult r = task.Result;
-                    if (r.Code != 200 || r.Data == null)
+                    if (!r.Ok || r.Data == null)
                     {
                         return;
                     }
@@ -1138,7 +1138,7 @@ namespace MhxyShout
                 }
                 // Publishing is refused only when the audit service answered and did not pass the
                 // listing. If the service fails, the user decides whether to continue.
-                if (audit.Code == 200 && audit.Data != null)
+                if (audit.Ok && audit.Data != null)
                 {
                     AiAuditResult result = AiAuditResult.Parse(audit.Data);
                     if (!result.Pass)
@@ -1188,7 +1188,7 @@ namespace MhxyShout
                 body["coin"] = 0;
                 SetStatus("正在发布报价...", Theme.SubText);
                 ApiResult r = await Task.Run(delegate { return ApiClient.QuotationAdd(_token, body); });
-                if (r.Code != 200)
+                if (!r.Ok)
                 {
                     SetStatus("发布失败：" + r.Msg, Theme.Red);
                     MessageBox.Show(r.Msg, "发布失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1286,7 +1286,7 @@ namespace MhxyShout
                 SetStatus("正在上传截图...", Theme.SubText);
                 ApiResult up = await Task.Run(delegate { return ApiClient.UploadImage(_token, path); });
                 string uploaded = up.Root == null ? "" : JsonUtil.GetString(up.Root, "url");
-                if (up.Code != 200 || string.IsNullOrEmpty(uploaded))
+                if (!up.Ok || string.IsNullOrEmpty(uploaded))
                 {
                     SetStatus("截图上传失败：" + up.Msg, Theme.Red);
                     return false;
