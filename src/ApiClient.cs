@@ -355,8 +355,7 @@ namespace MhxyShout
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
-                    string text = reader.ReadToEnd();
-                    result = Parse(text);
+                    result = Parse(reader.ReadToEnd());
                 }
             }
             catch (WebException ex)

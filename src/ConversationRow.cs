@@ -54,7 +54,6 @@ namespace MhxyShout
                 // finishes pick the image up from the cache.
                 if (!AvatarLoading.Add(url)) return;
             }
-            string target = url;
             Task.Run(delegate
             {
                 Image image = null;
@@ -62,7 +61,7 @@ namespace MhxyShout
                 {
                     using (WebClient client = new WebClient())
                     {
-                        byte[] data = client.DownloadData(target);
+                        byte[] data = client.DownloadData(url);
                         // The stream is left open because GDI+ needs it for the whole lifetime of
                         // the image.
                         image = Image.FromStream(new System.IO.MemoryStream(data));
@@ -75,8 +74,8 @@ namespace MhxyShout
                 // row can try again.
                 lock (AvatarSync)
                 {
-                    AvatarLoading.Remove(target);
-                    if (image != null) AvatarCache[target] = image;
+                    AvatarLoading.Remove(url);
+                    if (image != null) AvatarCache[url] = image;
                 }
                 if (image != null && !IsDisposed)
                 {
